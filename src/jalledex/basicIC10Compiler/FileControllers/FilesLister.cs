@@ -73,14 +73,15 @@ namespace jalledex.basicIC10Compiler.FileControllers
                 // /home/USER/.steam/steam/steamapps/compatdata/544550/pfx/drive_c/users/steamuser/Documents/My Games/Stationeers/scripts
 
                 string[] splittedPath = Application.persistentDataPath.SafeSplit('/');
-                // Built from the first two segments of persistentDataPath. SafeSplit pads missing
-                // segments with "", so a short path does not throw here.
-                string steamFolder = Path.Combine(splittedPath[0], splittedPath[1], ".steam", "steam");
+                // Built from the user's home, the first two folders of persistentDataPath
+                // (/home/USER). SafeSplit pads missing segments with "", so a short path does not
+                // throw here.
+                string steamFolder = Path.Combine("/", splittedPath[1], splittedPath[2], ".steam", "steam");
 
                 // if not found, try 
                 if (!Directory.Exists(steamFolder))
                 {
-                    steamFolder = Path.Combine(splittedPath[0], splittedPath[1], ".steam", "debian-installation");                    
+                    steamFolder = Path.Combine("/", splittedPath[1], splittedPath[2], ".steam", "debian-installation");                    
                 }
                 if (Directory.Exists(steamFolder))
                 {

@@ -24,6 +24,8 @@ namespace jalledex.basicIC10Compiler.UI
             if (_Instance == null)
             {
                 _Instance = this;
+                confirm.onClick.AddListener(OnClickConfirmDelete);
+                cancel.onClick.AddListener(OnClickCancel);
                 this.gameObject.SetActive(false);
             }
         }
