@@ -12,7 +12,8 @@ using Xunit;
 /// </summary>
 public abstract class SceneTest : IDisposable
 {
-    protected readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+    // Two folders deep, as a user's home (/home/USER) is.
+    protected readonly string folder = Directory.CreateDirectory(Path.Combine("/tmp", Path.GetRandomFileName())).FullName;
     HttpListener server;
 
     protected SceneTest()
