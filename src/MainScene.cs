@@ -33,7 +33,6 @@ public class MainScene
     public PanelOpenClose panel;
     public Button libraryButton;
     public DeleteConfirmPopupAndAction deletePopup;
-    public AdjustZoom zoom;
     public Button helpButton;
 
     static void Main()
@@ -80,7 +79,6 @@ public class MainScene
         zoom.editors.Add(scene.inputEditor);
         zoom.editors.Add(scene.messagesEditor);
         zoom.editors.Add(scene.outputEditor);
-        scene.zoom = zoom;
 
         scene.helpButton = Child("HelpButton", canvas).AddComponent<Button>();
         OpenLink openLink = scene.helpButton.gameObject.AddComponent<OpenLink>();
