@@ -109,8 +109,8 @@ public class LibraryTests : SceneTest
 
         MainScene scene = StartLibrary();
 
-        Assert.Equal(whole.TrimEnd() + "\u0080\u0080 old data</Title></InstructionData>", File.ReadAllText(Path.Combine(Scripts, "Older", "backup_instruction.xml")).TrimEnd());
-        Assert.Equal(whole.Substring(whole.IndexOf("<InstructionData")).TrimEnd(), File.ReadAllText(damaged).Substring(File.ReadAllText(damaged).IndexOf("<InstructionData")));
+        Assert.Equal(whole + "\u0080\u0080 old data</Title></InstructionData>", File.ReadAllText(Path.Combine(Scripts, "Older", "backup_instruction.xml")));
+        Assert.Equal(whole, File.ReadAllText(damaged));
         Assert.Equal("<InstructionData><Title>Cooler</Title>", File.ReadAllText(broken));
         Assert.Equal(new[] { "Pump", "Heater" }, Titles(scene));
     }
