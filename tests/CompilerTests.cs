@@ -94,6 +94,62 @@ public class CompilerTests
     }
 
     [Fact]
+    public void StackSlotsLoopsAndRangesCompileToWorkingCode()
+    {
+        // A variable paged in from a slot is used through its register as a device pin.
+        List<string> code = Compile("##Meta:ImmediateRegisters=1\nVAR p = 0\nVAR q = 0\nWHILE true\n p = d0.Setting\n q = d1.Setting\n"
+            + " IC.Pin[q].On = p\n IC.Pin[p].On = q\n yield()\nENDWHILE");
+        Assert.Contains("s dr0 On r5", code);
+        Assert.Contains("s dr5 On r0", code);
+
+        // sp is set again once the register it was based on has changed.
+        code = Compile("ARRAY values[3]\nVAR i = 0\nVAR x = 0\nWHILE true\n i = d0.Setting\n values[i] = 5\n i = i - 1\n x = values[i]\n"
+            + " d1.Setting = x\n yield()\nENDWHILE");
+        Assert.Equal(new[] { "sub r1 r1 1", "add sp 7 r1", "pop r0" }, code.Skip(code.IndexOf("sub r1 r1 1")).Take(3));
+
+        // FOREACH over the put/get stack reads offset 0 too.
+        code = Compile("##Meta:UsePutGetStackCommands=true\nARRAY values[3]\nVAR sum = 0\nWHILE true\n sum = 0\n FOREACH v IN values\n"
+            + "  sum = sum + v\n NEXT\n d0.Setting = sum\n yield()\nENDWHILE");
+        Assert.Contains("bge r3 0 3", code);
+
+        // inrange around 0 checks |x| <= z.
+        code = Compile("VAR x = 0\nWHILE true\n x = d0.Setting\n d1.On = inrange(x, 0, 2)\n yield()\nENDWHILE");
+        Assert.Equal(new[] { "abs r0 r1", "sle r0 r0 2" }, code.Skip(code.IndexOf("abs r0 r1")).Take(2));
+    }
+
+    [Fact]
+    public void NamesStartingWithTrueOrFalseStayIdentifiers()
+    {
+        List<ProgramNode> nodes = Tokenizer.ProcessInputString(new List<string> { "VAR trueValue = true", "falseAlarm = false" });
+
+        Assert.Equal(new[] { Tokenizer.TOKENTYPE.IDENTIFIER, Tokenizer.TOKENTYPE.IDENTIFIER, Tokenizer.TOKENTYPE.ASSIGNER, Tokenizer.TOKENTYPE.BOOL,
+            Tokenizer.TOKENTYPE.IDENTIFIER, Tokenizer.TOKENTYPE.ASSIGNER, Tokenizer.TOKENTYPE.BOOL }, nodes.Select(n => n.tokenType).ToArray());
+        Assert.Equal("trueValue", nodes[1].key);
+    }
+
+    [Fact]
+    public void QueuedMessagesGoToTheConsole()
+    {
+        System.IO.TextWriter output = System.Console.Out, error = System.Console.Error;
+        System.IO.StringWriter console = new System.IO.StringWriter();
+        System.Console.SetOut(console);
+        System.Console.SetError(console);
+        try
+        {
+            ErrorMessages.Log("info");
+            ErrorMessages.LogWarning("careful");
+            ErrorMessages.LogError("broken");
+            ErrorMessages.UnQueueMessages();
+        }
+        finally
+        {
+            System.Console.SetOut(output);
+            System.Console.SetError(error);
+        }
+        Assert.EndsWith("info\nWarning: careful\nError: broken\n", console.ToString());
+    }
+
+    [Fact]
     public void ParseErrorNamesTheCodeAndLine()
     {
         ErrorMessages.ResetMessages();

@@ -72,12 +72,14 @@ namespace jalledex.basicIC10Compiler
         }
 
         /// <summary>
-        /// Every level goes to the same list in call order, and the level is kept as a tag.
+        /// Every level goes to the same list in call order, and the level is kept as a tag. The
+        /// message is also queued for UnQueueMessages to write to the console.
         /// </summary>
         private static void SendToLog(string _message, Level _level)
         {
             Error newError = new Error(_message, _level);
             allErrors.Add(newError);
+            queueErrors_TS.Enqueue(newError);
         }
 
         #region Info

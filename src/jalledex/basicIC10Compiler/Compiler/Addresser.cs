@@ -288,7 +288,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     {
                         identifier.isIntValue = true;
                         identifier.isNumericValue = true;
-                        identifier.numericValueResult = value;
+                        identifier.numericValueResult = int.Parse(result);
                         identifier.resultVariable = result;
                         return true;
                     }
@@ -406,6 +406,11 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 // Convert to Hash
                                 identifier.isStringValue = true;
                                 identifier.resultVariable = tokenName.text.Trim(); // Remove spaces and other whitespace characters
+                                if (identifier.resultVariable == "")
+                                {
+                                    ErrorMessages.LogWarning("Addresser : Empty identifier detected. Check if all the brackets have value or variable in it: '[value]'.");
+                                    return false;
+                                }
                                 if (Tokenizer.allStringSeparators.Contains(identifier.resultVariable[0]))
                                     identifier.resultVariable = identifier.resultVariable.Substring(1);
                                 int l = identifier.resultVariable.Length;

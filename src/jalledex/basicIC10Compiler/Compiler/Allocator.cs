@@ -313,7 +313,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         if (word.StartsWith("#"))
                             continue;
 
-                        if (word == name)
+                        if (word == name || word == indirectPrefix + name)
                         {
                             if (!variableLines.ContainsKey(i))
                                 variableLines[i] = new HashSet<string>();
@@ -631,7 +631,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     if (i < _inputCode.Count)
                     {
                         // Replaces each paged variable's name with the register that currently
-                        // holds it.
+                        // holds it, and its "Ind_" form with the device that register points at.
                         for (int j = 1; j < words.Length; j++)
                         {
                             var word = words[j];
@@ -641,6 +641,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                                     continue;
                                 if (pair.Value == word)
                                     words[j] = pair.Key;
+                                if (indirectPrefix + pair.Value == word)
+                                    words[j] = "d" + pair.Key;
                             }
                         }
 

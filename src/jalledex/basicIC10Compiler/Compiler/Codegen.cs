@@ -221,9 +221,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                             string[] _newParts = new string[_possibleWrongCommands_and_argNumber[_commandToCheck] + 1];
                             for (var _x = 0; _x < _possibleWrongCommands_and_argNumber[_commandToCheck] + 1; _x++)
                             {
-                                // Assumes the line has at least as many tokens as the command
-                                // expects; a shorter line such as "move r0" indexes past the end
-                                // of _parts.
+                                // SafeSplit pads _parts to ten entries, so a shorter line such as
+                                // "move r0" gets empty arguments.
                                 _newParts[_x] = _parts[_x];
                             }
 
@@ -332,8 +331,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                 // First, skip constant line numbers:
                 if (int.TryParse(_parts[_labelArgNumber], out int _isConstant)) continue;
 
-                // A line with fewer tokens than the expected label index would index past the end
-                // of _parts here.
+                // A line missing its label reads "" here, since SafeSplit pads _parts to ten
+                // entries, and is reported as an unknown label.
                 if (!_allLabels.Contains(_parts[_labelArgNumber]))
                 {
                     ErrorMessages.LogWarningFormat("Codegen: Cannot find label {0}. Check if it has been declared!", _parts[_labelArgNumber]);

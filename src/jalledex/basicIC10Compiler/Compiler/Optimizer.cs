@@ -746,7 +746,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     // collapsable op writing into the tracked base register.
                     if (currentStringSPState != "")
                     {
-                        if (collapsables.Contains(chunck))
+                        if (collapsables.Contains(chunck.ToUpper()))
                         {
                             if (currentStringSPState == codeSplitted[1])
                             {

@@ -38,8 +38,9 @@ namespace jalledex.basicIC10Compiler.Compiler
 
 		/// <summary>
 		/// Order matters: the first pattern that matches wins, so "&gt;=" precedes "&gt;", "=="
-		/// precedes "=", and true/false precede IDENTIFIER, which would otherwise swallow them. All
-		/// patterns are anchored with "^" and matched case-insensitively.
+		/// precedes "=", and true/false precede IDENTIFIER, which would otherwise swallow them; they
+		/// match whole words only, so "trueValue" stays an identifier. All patterns are anchored
+		/// with "^" and matched case-insensitively.
 		/// </summary>
 		public static List<KeyValuePair<TOKENTYPE, string>> regex_types = new List<KeyValuePair<TOKENTYPE, string>>
 		{
@@ -47,8 +48,8 @@ namespace jalledex.basicIC10Compiler.Compiler
 			new(TOKENTYPE.COMMENT, @"^(\#[\*\w\p{So} '´’""'“”,.;:?!%=\|\&()_\+\*\>\<\\\/\[\]\#-]+)\r?\n"),
 			new(TOKENTYPE.STRING, @"^([""'“”]{1}[\*\w '´’,.;:?!%=()_\[\]-]+[""'“”]{1})"),
 			new(TOKENTYPE.VALUE, @"^(\d+\.?\d*)"),
-			new(TOKENTYPE.BOOL, @"^(true)"),
-			new(TOKENTYPE.BOOL, @"^(false)"),
+			new(TOKENTYPE.BOOL, @"^(true)\b"),
+			new(TOKENTYPE.BOOL, @"^(false)\b"),
 			new(TOKENTYPE.OPERATOR_LOW, @"^(\>\=)"),
 			new(TOKENTYPE.OPERATOR_LOW, @"^(\<\=)"),
 			new(TOKENTYPE.OPERATOR_LOW, @"^(\!\=)"),
@@ -106,9 +107,9 @@ namespace jalledex.basicIC10Compiler.Compiler
 				foreach(ProgramNode pr_result in tokenizedInput)
 				{
 					pr_result.sourceLine = lineCounter;
-					// Keeps numbering running across lines, though the next line restarts at the
-					// last token's position rather than one past it.
-					if(pr_result.tokenPosition > currentPosition) currentPosition = pr_result.tokenPosition;
+					// Keeps numbering running across lines: the next line starts one past the last
+					// token's position.
+					if(pr_result.tokenPosition >= currentPosition) currentPosition = pr_result.tokenPosition + 1;
 					inputsToProcess.Add(pr_result);
 				}
 

@@ -678,7 +678,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 IntermediateCodeAdd(_node.sourceLine,string.Format("GET {0} db {1}",uIteratorName,tempCalcAddr),_node.functionScope);
                             }
                             // The counter is decremented after each read, and the loop repeats
-                            // while it stays above 0.
+                            // while it stays above 0 with the legacy stack, or at 0 or above with
+                            // GET, so that offset 0 is read too.
                             IntermediateCodeAdd(_node.sourceLine,string.Format("SUB {0} {0} 1",itCountVar),_node.functionScope);
 
                             loopsLabels_continue.Push(currentLabel_continue);
@@ -691,7 +692,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             currentLabel_end = loopsLabels_end.Pop();
                             int foreachIndexNodeEndForeach = _node.childs.Count-1;
                             IntermediateCodeAdd(_node.childs[foreachIndexNodeEndForeach].sourceLine,foreachLabel_continue + ":",_node.functionScope);
-                            IntermediateCodeAdd(_node.childs[foreachIndexNodeEndForeach].sourceLine,string.Format("BGT {0} 0 {1}",itCountVar,foreachLabel_start),_node.functionScope);
+                            IntermediateCodeAdd(_node.childs[foreachIndexNodeEndForeach].sourceLine,string.Format(useLegacyStack ? "BGT {0} 0 {1}" : "BGE {0} 0 {1}",itCountVar,foreachLabel_start),_node.functionScope);
                             IntermediateCodeAdd(_node.childs[foreachIndexNodeEndForeach].sourceLine,foreachLabel_end + ":",_node.functionScope);
                             return true;
                         }
@@ -1656,6 +1657,17 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 // The folded result is also exposed as text in allocatedVariable.
                                 _node.allocatedVariable = _node.decimalValue.NormalizeToString();
                             }
+                            else if(n_y_is_ref.hasValue && n_y_is_ref.decimalValue == (decimal)0)
+                            {
+                                // SAP's threshold is relative to |y|, so a reference of 0 has none:
+                                // the range [-z, z] is checked as |x| <= z.
+                                string returnVarName = GetNewAutoVarDeclared();
+                                string n_x_string_output = (n_x_is_value.hasValue) ? n_x_is_value.decimalValue.NormalizeToString() : n_x_is_value.allocatedVariable;
+                                string n_z_string_output = (n_z_is_above_ref.hasValue) ? n_z_is_above_ref.decimalValue.NormalizeToString() : n_z_is_above_ref.allocatedVariable;
+                                IntermediateCodeAdd(_node.sourceLine,string.Format("ABS {0} {1}",returnVarName,n_x_string_output),_node.functionScope);
+                                IntermediateCodeAdd(_node.sourceLine,string.Format("SLE {0} {0} {1}",returnVarName,n_z_string_output),_node.functionScope);
+                                _node.allocatedVariable = returnVarName;
+                            }
                             else
                             {
                                 string var_y_is_ref       = GetNewAutoVarDeclared();                    // ClassicRef
@@ -2539,8 +2551,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 {
                     if (kvp.Key.ToLower() == _input.key.Trim().ToLower())
                     {
-                        kvp.Value(_input);
-                        return true;
+                        return kvp.Value(_input);
                     }
                 }
             }
@@ -2549,8 +2560,7 @@ namespace jalledex.basicIC10Compiler.Compiler
             {
                 if (kvp.Key.ToLower() == _input.grammarType.ToString().ToLower())
                 {
-                    kvp.Value(_input);
-                    return true;
+                    return kvp.Value(_input);
                 }
             }
             ErrorMessages.LogErrorFormat("Translator: No translation found for node of type {0} : '{1}'.", _input.grammarType.ToString(), _input.tokenErrorRef);
