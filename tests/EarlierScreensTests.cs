@@ -46,6 +46,11 @@ public class EarlierScreensTests : SceneTest
 
         RunUntil(() => screen.codeOutput.text != "", 5f);
         Assert.Matches("^s d0 Setting 1\nyield\nj 0\n" + FOOTER, screen.codeOutput.text);
+
+        // A failed translation leaves the last output; two polls see the text and compile it.
+        screen.codeInput.text = "VAR a = 1\nVAR a = 2";
+        RunFor(4.2f);
+        Assert.Matches("^s d0 Setting 1\n", screen.codeOutput.text);
     }
 
     [Fact]
@@ -81,6 +86,11 @@ public class EarlierScreensTests : SceneTest
         input.text = "d0.Setting = = 1";
         RunUntil(() => errors.value.Contains("Parser"), 4f);
         Assert.Equal("WARNING : Parser: Unable to parse code '= 1' into a ASSIGNATION at line 1 !\n", errors.value);
+        Assert.Matches("^s d0 Setting 1\n", output.value);
+
+        input.text = "VAR a = 1\nVAR a = 2";
+        RunUntil(() => errors.value.Contains("Translator"), 4f);
+        Assert.Equal("WARNING : Translator: Variable 'a' has already been declared before line 2 !\n", errors.value);
         Assert.Matches("^s d0 Setting 1\n", output.value);
 
         int keysReachingTheField = 0;

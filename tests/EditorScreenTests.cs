@@ -53,6 +53,18 @@ public class EditorScreenTests : SceneTest
         Assert.Equal(scene.application.compilerResult_Red, scene.resultBanner.color);
         Assert.True(scene.resultBanner.gameObject.activeSelf);
 
+        // A statement that cannot be translated fails the compile.
+        Type(scene, "VAR a = 1\nVAR a = 2");
+        RunUntil(() => scene.messagesEditor.Text.Contains("Translator"));
+        Assert.Equal("WARNING : Translator: Variable 'a' has already been declared before line 2 !\n", scene.messagesEditor.Text);
+        Assert.Equal(scene.application.compilerResult_Red, scene.resultBanner.color);
+        Assert.Equal("", scene.outputEditor.Text);
+
+        // So does an exception in a stage, with its message and without waiting for the timeout.
+        Type(scene, "VAR x = 1 / 0");
+        RunUntil(() => scene.messagesEditor.Text == "CRITICAL : Attempted to divide by zero.\n");
+        Assert.Equal(scene.application.compilerResult_Red, scene.resultBanner.color);
+
         Type(scene, "  ");
         RunUntil(() => !scene.resultBanner.gameObject.activeSelf && !scene.loadingIcon.activeSelf);
         RunFor(1.2f);

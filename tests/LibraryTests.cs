@@ -19,7 +19,7 @@ public class LibraryTests : SceneTest
     {
         string path = Directory.CreateDirectory(Path.Combine(Scripts, folderName)).FullName;
         new XDocument(new XElement("InstructionData",
-            new XElement("DateTime", (date - new DateTime(1601, 1, 2)).Ticks),
+            new XElement("DateTime", (date - new DateTime(1601, 1, 1)).Ticks),
             new XElement("GameVersion", "0.2"),
             new XElement("Title", title),
             new XElement("Description", description),
@@ -173,7 +173,7 @@ public class LibraryTests : SceneTest
         Assert.Equal("##Meta:Author=Dee\nd0.On = 1\nyield()", File.ReadAllText(Path.Combine(saved, "basic_source.bas")));
         XElement data = XDocument.Load(Path.Combine(saved, "instruction.xml")).Root;
         long ticks = long.Parse(data.Element("DateTime").Value);
-        Assert.InRange(new DateTime(1601, 1, 2).AddTicks(ticks), DateTime.Now.AddMinutes(-1), DateTime.Now);
+        Assert.InRange(new DateTime(1601, 1, 1).AddTicks(ticks), DateTime.Now.AddMinutes(-1), DateTime.Now);
         Assert.Equal("0.2.5000.1", data.Element("GameVersion").Value);
         Assert.Equal("My/Script", data.Element("Title").Value);
         Assert.Equal("turns it on", data.Element("Description").Value);
@@ -192,6 +192,15 @@ public class LibraryTests : SceneTest
         Input.ReleaseKey(KeyCode.Return);
         RunUntil(() => File.ReadAllText(Path.Combine(saved, "basic_source.bas")) == "d0.On = 0\nyield()");
         RunUntil(() => XDocument.Load(Path.Combine(saved, "instruction.xml")).Root.Element("Author").Value == "Basic IC10 Compiler");
+
+        // A save whose write fails leaves the next one working.
+        string source = Path.Combine(saved, "basic_source.bas");
+        File.Delete(source);
+        Directory.CreateDirectory(source);
+        scene.saveButton.onClick.Invoke();
+        Directory.Delete(source);
+        scene.saveButton.onClick.Invoke();
+        RunUntil(() => File.Exists(source));
     }
 
     [Fact]

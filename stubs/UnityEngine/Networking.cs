@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : System.IDisposable
     {
         public enum Result
         {
@@ -48,6 +48,11 @@ namespace UnityEngine.Networking
                 operation.isDone = true;
             });
             return operation;
+        }
+
+        // The connection is released when the request ends, so nothing is left to free here.
+        public void Dispose()
+        {
         }
     }
 

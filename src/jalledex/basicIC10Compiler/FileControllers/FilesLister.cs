@@ -345,37 +345,46 @@ namespace jalledex.basicIC10Compiler.FileControllers
                 yield break;
             }
 
-            // Save input only
-            File.WriteAllText(Path.Combine(folderPath, "basic_source.bas"), inputTextEditor.Text, Encoding.UTF8);
-
             InstructionData newInstructions = new InstructionData();
-            newInstructions.DateTime = LDAP_Date_Now();
-            newInstructions.GameVersion = gameVersion;
-            newInstructions.Title = scriptNameInputField.text;
-            newInstructions.Description = scriptDescInputField.text;
-            // Comes from an ##Meta:Author line of the last processed source, or else the Meta
-            // default.
-            newInstructions.Author = Meta.GetMetaValue<string>("Author");
-            newInstructions.Instructions = codeTextEditor.Text;
+            try
+            {
+                // Save input only
+                File.WriteAllText(Path.Combine(folderPath, "basic_source.bas"), inputTextEditor.Text, Encoding.UTF8);
 
-            string scriptInstructionFile = Path.Combine(folderPath, "instruction.xml");
+                newInstructions.DateTime = LDAP_Date_Now();
+                newInstructions.GameVersion = gameVersion;
+                newInstructions.Title = scriptNameInputField.text;
+                newInstructions.Description = scriptDescInputField.text;
+                // Comes from an ##Meta:Author line of the last processed source, or else the Meta
+                // default.
+                newInstructions.Author = Meta.GetMetaValue<string>("Author");
+                newInstructions.Instructions = codeTextEditor.Text;
 
-            Encoding encoding = Encoding.GetEncoding("UTF-8");
-            // FileMode.Create truncates an existing file, so no old bytes remain after the new
-            // end.
-            FileStream fileStream = new FileStream(scriptInstructionFile, FileMode.Create);
-            XmlSerializer xmlSerializer = new XmlSerializer(typeof(InstructionData));
-            StreamWriter streamWriter = new StreamWriter(fileStream, encoding);
+                string scriptInstructionFile = Path.Combine(folderPath, "instruction.xml");
 
-            xmlSerializer.Serialize(streamWriter, newInstructions);
-            streamWriter.Close();
-            fileStream.Close();
+                Encoding encoding = Encoding.GetEncoding("UTF-8");
+                // FileMode.Create truncates an existing file, so no old bytes remain after the new
+                // end.
+                using FileStream fileStream = new FileStream(scriptInstructionFile, FileMode.Create);
+                XmlSerializer xmlSerializer = new XmlSerializer(typeof(InstructionData));
+                using StreamWriter streamWriter = new StreamWriter(fileStream, encoding);
+
+                xmlSerializer.Serialize(streamWriter, newInstructions);
+                streamWriter.Close();
+                fileStream.Close();
+            }
+            catch
+            {
+                // A failed write ends this save, so that a later request can start another.
+                saveStarted = false;
+                throw;
+            }
 
             errorsTextEditor.PrepareForChanges();
             errorsTextEditor.SetText(string.Format("Script '{0}' saved successfully!",newInstructions.Title));
             panelToCloseOnOpen.TogglePanel(true);
 
-            // Also cleared on the folder-failure path above; no other path clears it.
+            // Also cleared on the folder-failure and failed-write paths above.
             saveStarted = false;
         }
 
@@ -397,7 +406,7 @@ namespace jalledex.basicIC10Compiler.FileControllers
         /// </summary>
         public static string LDAP_Date_Now() // Generate File DateTime Stamp.
         {
-            TimeSpan dd = DateTime.Now - new DateTime(1601, 1, 2);
+            TimeSpan dd = DateTime.Now - new DateTime(1601, 1, 1);
             return dd.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }

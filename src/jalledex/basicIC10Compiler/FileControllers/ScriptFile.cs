@@ -130,7 +130,7 @@ namespace jalledex.basicIC10Compiler.FileControllers {
                 if (System.Int64.TryParse(dateTime_str, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long ldapValue))
                 {
                     // Simplify code to have a System.DateTime
-                    dateTime = new System.DateTime(1601, 1, 2).AddTicks(ldapValue);
+                    dateTime = new System.DateTime(1601, 1, 1).AddTicks(ldapValue);
                 }
             }
 

@@ -43,6 +43,8 @@ namespace jalledex.basicIC10Compiler.UI
                 // Equals is accepted because + often needs Shift on the = key.
                 if (Input.GetKeyDown(KeyCode.Plus) || Input.GetKeyDown(KeyCode.KeypadPlus) || Input.GetKeyDown(KeyCode.Equals)) textSize = textSize + 1; // Ctrl + shift + = pour avoir un +
                 if (Input.GetKeyDown(KeyCode.Minus) || Input.GetKeyDown(KeyCode.KeypadMinus)) textSize = textSize - 1; // Ctrl - pour avoir un - (pas de shift)
+                // The text stays at least 1 in size.
+                if (textSize < 1) textSize = 1;
                 // If size changed
                 if (oldSize != Mathf.RoundToInt(textSize))
                 {

@@ -71,7 +71,8 @@ namespace jalledex.basicIC10Compiler.UI
                 return;
 
             List<string> instructions = new List<string>();
-            Translator.TranslateNodes(programNode, out instructions);
+            if (!Translator.TranslateNodes(programNode, out instructions))
+                return;
             instructions = Optimizer.OptimizeCode(instructions);
             List<string> finalSetOfInstructions = new List<string>();
             finalSetOfInstructions = Codegen.GenerateFinalCode(instructions);

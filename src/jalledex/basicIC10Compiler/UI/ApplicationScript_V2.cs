@@ -97,7 +97,11 @@ namespace jalledex.basicIC10Compiler.UI
                         yield return null;
                         //* Convertit les nodes du language de programmation en node plus proches du MIPS et compile des infos sur le programme.
                         List<string> translatedCode = new List<string>();
-                        Translator.TranslateNodes(parsedMain, out translatedCode);
+                        if (!Translator.TranslateNodes(parsedMain, out translatedCode))
+                        {
+                            ErrorCode.value = ErrorMessages.getAllErrors();
+                            yield break;
+                        }
 
                         yield return null;
                         //* Optimise le code, supprime les nodes vide, raccourcit les calculs, etc...

@@ -265,7 +265,7 @@ namespace jalledex.basicIC10Compiler.UI
                 if (!CompilerThread.jobFinalized)
                 {
                     // Compilation failed due to timeout
-                    CompilerThread.thread.Interrupt();
+                    CompilerThread.thread.Abort();
                     // The output list is replaced, so only the timestamp comment below gets
                     // written to the output file.
                     CompilerThread.outputCode = new List<string>();
@@ -410,7 +410,7 @@ namespace jalledex.basicIC10Compiler.UI
                 if (!CompilerThread.jobFinalized)
                 {
                     // Compilation failed due to timeout
-                    CompilerThread.thread.Interrupt();
+                    CompilerThread.thread.Abort();
                     // The editor then shows only the timestamp line and the timeout messages.
                     CompilerThread.outputCode = new List<string>();
                     ErrorMessages.ResetMessages();
@@ -504,6 +504,7 @@ namespace jalledex.basicIC10Compiler.UI
                     newVersionPopup.SetActive(true);
                 }
             }
+            www.Dispose();
         }
 
         // --- Banner --------------------------
@@ -589,12 +590,12 @@ namespace jalledex.basicIC10Compiler.UI
                     // Parser
                     if (valid) valid = Compiler.Parser.ParseNodes(programNodeList, out rootNode);
 
+                    // Translator
+                    List<string> translatedCode = new List<string>();
+                    if (valid) valid = Compiler.Translator.TranslateNodes(rootNode, out translatedCode);
+
                     if (valid)
                     {
-                        // Translator
-                        List<string> translatedCode = new List<string>();
-                        Compiler.Translator.TranslateNodes(rootNode, out translatedCode);
-
                         // Optimizer
                         if (intermediateCodeMode)
                         {
@@ -610,7 +611,8 @@ namespace jalledex.basicIC10Compiler.UI
                         jobFinalized = true;
                         jobRunning = false;
                         stopwatch.Stop();
-                        executionTime = stopwatch.ElapsedMilliseconds;
+                        // Fractional, so a job under 1 ms is still above 0 and reported as done.
+                        executionTime = (float)stopwatch.Elapsed.TotalMilliseconds;
 
                         // On success jobError keeps the false value set when the job was prepared.
                         return;
@@ -625,9 +627,14 @@ namespace jalledex.basicIC10Compiler.UI
                 }
                 catch (System.Exception ex)
                 { 
-                    // If an exception is caught, none of the flags are set, so the caller waits
-                    // until its timeout.
                     Debug.LogError(ex.Message);
+                    // An aborted job was already flagged by the caller that aborted it.
+                    if (ex is System.Threading.ThreadAbortException) return;
+                    // Any other exception fails the job with its message.
+                    ErrorMessages.LogError(ex.Message);
+                    jobError = true;
+                    jobFinalized = true;
+                    jobRunning = false;
                 }
             }
         }

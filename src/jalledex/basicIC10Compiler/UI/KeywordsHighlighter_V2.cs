@@ -114,11 +114,12 @@ namespace jalledex.basicIC10Compiler.UI
 
                 for (int j = 0; j < i; j++)
                 {
-                    // Yields a frame per line, so one pass over n lines spans at least n frames.
-                    yield return null;
                     // Seulement processer la ligne en cours d'écriture,
                     if ((j == processingLine) | processAll)
                     {
+                        // Yields a frame per recoloured line, so a full pass over n lines spans n
+                        // frames while a pass over one line takes one.
+                        yield return null;
                         // Valeur temporaire pour comparer le nombre de character matchés.
                         int size_before = 0;
                         int size_after = 0;
