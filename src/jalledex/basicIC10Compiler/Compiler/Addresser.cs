@@ -155,7 +155,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     if (usedPinAliases.ContainsKey(pinId)) return;
 
                     // remove technical prefixes
-                    string prefixCode = string.Format("uVar_{0}", "");
+                    string prefixCode = string.Format(Translator.UserVariableNameFormat, "");
                     if (_identifierText.StartsWith(prefixCode))
                     {
                         _identifierText = _identifierText.Substring(prefixCode.Length);
@@ -310,7 +310,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     {
                         // Verify if aliases are registered
                         string varText = tokenName.text.ToLower().Trim();
-                        string varTextWithPrefix = string.Format("uVar_{0}", varText);
+                        string varTextWithPrefix = string.Format(Translator.UserVariableNameFormat, varText);
 
                         string aliasResult;
                         // The "uVar_"-prefixed user alias is checked before the unprefixed
@@ -489,7 +489,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             }
                             else
                             {
-                                identifier.destination.pin = string.Format("Ind_{0}", varIdentifier.resultVariable);
+                                identifier.destination.pin = string.Format(Translator.VariableIndirectDeviceNameFormat, varIdentifier.resultVariable);
                             }
                         }
                         else if (tokenName.previousToken.type == TOKEN_TYPE.DEVICE_KEYWORD)

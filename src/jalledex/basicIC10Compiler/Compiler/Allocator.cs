@@ -42,10 +42,10 @@ namespace jalledex.basicIC10Compiler.Compiler
 
             // Formatting with "" gives "uVar_", "uVar_iii", "Var" and "Ind_". Operands are
             // recognised by these prefixes, and temporaries are the "uVar_iii" ones.
-            string variablePrefix = string.Format("uVar_{0}", "");
-            string tempVariablePrefix = string.Format("uVar_{0}", "iii");
-            string aliasPrefix = string.Format("Var{0}", "");
-            string indirectPrefix = string.Format("Ind_{0}", "");
+            string variablePrefix = string.Format(Translator.UserVariableNameFormat, "");
+            string tempVariablePrefix = string.Format(Translator.UserVariableNameFormat, "iii");
+            string autoVariablePrefix = string.Format(Translator.AutoVariableNameFormat, "");
+            string indirectPrefix = string.Format(Translator.VariableIndirectDeviceNameFormat, "");
 
             contextKeepingCommands = new HashSet<string>(Optimizer.collapsables);
             contextKeepingCommands.Add("PUSH");
@@ -130,7 +130,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         continue;
                     }
 
-                    if (word.StartsWith(variablePrefix) || word.StartsWith(aliasPrefix) || word.StartsWith(indirectPrefix))
+                    if (word.StartsWith(variablePrefix) || word.StartsWith(autoVariablePrefix) || word.StartsWith(indirectPrefix))
                     {
 
                         if (word.StartsWith(indirectPrefix))
@@ -526,11 +526,11 @@ namespace jalledex.basicIC10Compiler.Compiler
                             if (useLegacy)
                             {
                                 result.Add(string.Format("MOVE sp {0}_offset{1}", "indirect_registers", index));
-                                result.Add(string.Format("PUSH {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(aliasPrefix, "")));
+                                result.Add(string.Format("PUSH {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(autoVariablePrefix, "")));
                             }
                             else
                             {
-                                result.Add(string.Format("PUT db {2}_offset{3} {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(aliasPrefix, ""), "indirect_registers", index));
+                                result.Add(string.Format("PUT db {2}_offset{3} {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(autoVariablePrefix, ""), "indirect_registers", index));
                             }
 
 
@@ -597,11 +597,11 @@ namespace jalledex.basicIC10Compiler.Compiler
                             if (useLegacy)
                             {
                                 result.Add(string.Format("MOVE sp {0}_offset{1}", "indirect_registers", index + 1));
-                                result.Add(string.Format("POP {0} # {1} from stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(aliasPrefix, "")));
+                                result.Add(string.Format("POP {0} # {1} from stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(autoVariablePrefix, "")));
                             }
                             else
                             {
-                                result.Add(string.Format("GET {0} db {2}_offset{3} # {1} from stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(aliasPrefix, ""), "indirect_registers", index));
+                                result.Add(string.Format("GET {0} db {2}_offset{3} # {1} from stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(autoVariablePrefix, ""), "indirect_registers", index));
                             }
 
                         }
@@ -680,11 +680,11 @@ namespace jalledex.basicIC10Compiler.Compiler
                             if (useLegacy)
                             {
                                 result.Add(string.Format("MOVE sp {0}_offset{1}", "indirect_registers", index));
-                                result.Add(string.Format("PUSH {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(aliasPrefix, "")));
+                                result.Add(string.Format("PUSH {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(autoVariablePrefix, "")));
                             }
                             else
                             {
-                                result.Add(string.Format("PUT db {2}_offset{3} {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(aliasPrefix, ""), "indirect_registers", index));
+                                result.Add(string.Format("PUT db {2}_offset{3} {0} # {1} into stack", theRegister, realVariable.Replace(variablePrefix, "").Replace(autoVariablePrefix, ""), "indirect_registers", index));
                             }
 
                             inStack.Remove(item);

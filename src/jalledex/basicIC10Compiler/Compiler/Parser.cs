@@ -553,7 +553,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 					// This is set when the tokens run out partway through a rule that is not
 					// repeating. The error then reads "expecting ... before end of code" rather
 					// than naming a token.
-					bool lineEndedWithoutNull = false; // because one grammar structure can end by the end of the structure !
+					bool lineEndedByEndOfCode = false; // because one grammar structure can end by the end of the structure !
 					bool subSuccess = false;
 					bool useLastGrammarTypeAsRepeat = false;
 					StringBuilder sb = new StringBuilder();
@@ -592,7 +592,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 							if (useLastGrammarTypeAsRepeat)
 								subSuccess = true;
 							else
-								lineEndedWithoutNull = true;
+								lineEndedByEndOfCode = true;
 							break;
 						}
 						if (currentNode.grammarType != gramType)
@@ -653,7 +653,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 							_errorMessage = string.Format("Unable to parse code '{0}' into a {1} at line {2} !", currentNode.tokenErrorRef, _grammar.ToString(), currentNode.sourceLine);
 						}
 					}
-					else if (lineEndedWithoutNull)
+					else if (lineEndedByEndOfCode)
 					{
 						if (currentNode == null)
 							currentNode = _node;

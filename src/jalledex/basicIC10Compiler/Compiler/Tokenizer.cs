@@ -140,11 +140,11 @@ namespace jalledex.basicIC10Compiler.Compiler
 
 		/// <summary>
 		/// Matches one token at the start of the line, then recurses on the trimmed rest with
-		/// _score + 1 as the next token position. A line is only written to result once fully
+		/// _tokenPosition + 1 as the next token position. A line is only written to result once fully
 		/// consumed; if some text matches no pattern, the warning is logged and result keeps its
 		/// previous contents, so the line's tokens are dropped.
 		/// </summary>
-		static void TokenizeString(KeyValuePair<List<ProgramNode>, string> _KVP_input, int _score, int _lineNumber, ref List<ProgramNode> result)
+		static void TokenizeString(KeyValuePair<List<ProgramNode>, string> _KVP_input, int _tokenPosition, int _lineNumber, ref List<ProgramNode> result)
 		{
 			int lineLength;
 			string restString;
@@ -152,7 +152,6 @@ namespace jalledex.basicIC10Compiler.Compiler
 			// Shortened copy used in messages: inputs longer than 20 characters become their first
 			// 20 characters plus " ...".
 			string tokenErrorRef = (_KVP_input.Value.Length > 20) ? _KVP_input.Value.Substring(0, 20) + " ..." : _KVP_input.Value;
-			tokenErrorRef = (_KVP_input.Value.Length > 20) ? _KVP_input.Value.Substring(0, 20) + " ..." : _KVP_input.Value;
 
 			foreach(KeyValuePair<TOKENTYPE, string> kvp_typePair in regex_types)
 			{
@@ -182,8 +181,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 							continue;
 						}
 
-						int extendedMatchLength = 0;
-						extendedMatchLength = GetRegexMatchLength(restOfInput, EXTENDED_IDENTIFIER, tokenErrorRef, _lineNumber);
+						int extendedMatchLength = GetRegexMatchLength(restOfInput, EXTENDED_IDENTIFIER, tokenErrorRef, _lineNumber);
 
 						if(extendedMatchLength>0)
 						{
@@ -201,7 +199,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 				
 				ProgramNode newNode = new ProgramNode(matchedString, matchedString, kvp_typePair.Key);
 				newNode.tokenErrorRef = tokenErrorRef;
-				newNode.tokenPosition = _score;
+				newNode.tokenPosition = _tokenPosition;
 
 				List<ProgramNode> list = new List<ProgramNode>(_KVP_input.Key);
 				list.Add(newNode);
@@ -216,7 +214,7 @@ namespace jalledex.basicIC10Compiler.Compiler
 				else
 				{
 					//recursive call with rest of the string
-					Tokenizer.TokenizeString(new KeyValuePair<List<ProgramNode>, string>(list, restString), _score + 1, _lineNumber, ref result);
+					Tokenizer.TokenizeString(new KeyValuePair<List<ProgramNode>, string>(list, restString), _tokenPosition + 1, _lineNumber, ref result);
 					return;
 				}
 			}

@@ -236,7 +236,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             // is translated.
                             bool ifComparison_value = false;
                             if(ifComparison_isValue)
-                                ifComparison_value = _node.childs[1].decimalValue == (decimal)1.0;
+                                ifComparison_value = _node.childs[1].decimalValue == 1m;
 
                             if(!ifComparison_isValue)
                                 IntermediateCodeAdd(_node.sourceLine,"BEQZ " + ifComparison + " " + ifLabel_elseIf,_node.functionScope);
@@ -294,7 +294,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             bool ifComparison_isValue = _node.childs[1].hasValue;
                             bool ifComparison_value = false;
                             if(ifComparison_isValue)
-                                ifComparison_value = _node.childs[1].decimalValue == (decimal)1.0;
+                                ifComparison_value = _node.childs[1].decimalValue == 1m;
                             
                             if(!ifComparison_isValue)
                                 IntermediateCodeAdd(_node.sourceLine,"BEQZ " + ifComparison + " " + ifLabel_else,_node.functionScope);
@@ -355,7 +355,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             bool ifComparison_isValue = _node.childs[1].hasValue;
                             bool ifComparison_value = false;
                             if(ifComparison_isValue)
-                                ifComparison_value = _node.childs[1].decimalValue == (decimal)1.0;
+                                ifComparison_value = _node.childs[1].decimalValue == 1m;
                             
                             if(!ifComparison_isValue)
                                 IntermediateCodeAdd(_node.sourceLine,"BEQZ " + ifComparison + " " + ifLabel_elseIf,_node.functionScope);
@@ -397,7 +397,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             bool ifComparison_isValue = _node.childs[1].hasValue;
                             bool ifComparison_value = false;
                             if(ifComparison_isValue)
-                                ifComparison_value = _node.childs[1].decimalValue == (decimal)1.0;
+                                ifComparison_value = _node.childs[1].decimalValue == 1m;
                             
                             if(!ifComparison_isValue)
                                 IntermediateCodeAdd(_node.sourceLine,"BEQZ " + ifComparison + " " + ifLabel_end,_node.functionScope);
@@ -459,7 +459,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             bool whileComparison_isValue = _node.childs[1].hasValue;
                             bool whileComparison_value = false;
                             if(whileComparison_isValue)
-                                whileComparison_value = _node.childs[1].decimalValue == (decimal)1.0;
+                                whileComparison_value = _node.childs[1].decimalValue == 1m;
                             
                             if(!whileComparison_isValue)
                                 IntermediateCodeAdd(_node.sourceLine,"BEQZ " + whileComparison + " " + whileLabel_end,_node.functionScope);
@@ -560,15 +560,15 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                             if (!TranslateNodesRecursively(_node.childs[3], _node.functionScope))
                                 return false;
-                            string forStep = _node.childs[3].hasValue ? _node.childs[3].decimalValue.NormalizeToString() : _node.childs[3].allocatedVariable;
-                            if (forStep == "")
+                            string forLimit = _node.childs[3].hasValue ? _node.childs[3].decimalValue.NormalizeToString() : _node.childs[3].allocatedVariable;
+                            if (forLimit == "")
                             {
                                 ErrorMessages.LogWarningFormat("Translator: Function '{0}' could not identify the value to check at line {1} !", _node.tokenErrorRef, _node.sourceLine);
                                 return false;
                             }
                             // The exit test is an equality test. The step must land exactly on the
                             // limit, because with i = 1, step 2 and limit 4, i never equals 4.
-                            IntermediateCodeAdd(_node.childs[forIndexNodeEndfor].sourceLine,string.Format("BEQ {0} {1} {2}",uVarName,forStep,forLabel_end),_node.functionScope);
+                            IntermediateCodeAdd(_node.childs[forIndexNodeEndfor].sourceLine,string.Format("BEQ {0} {1} {2}",uVarName,forLimit,forLabel_end),_node.functionScope);
 
                             // Without STEP the increment defaults to 1.
                             string forValueStep = "1";
@@ -860,7 +860,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             bool ifComparison_isValue = _node.childs[1].hasValue;
                             bool ifComparison_value = false;
                             if(ifComparison_isValue)
-                                ifComparison_value = _node.childs[1].decimalValue == (decimal)1.0;
+                                ifComparison_value = _node.childs[1].decimalValue == 1m;
                             
                             if(!ifComparison_isValue)
                                 IntermediateCodeAdd(_node.sourceLine,"BEQZ " + ifComparison + " " + ifLabel_end,_node.functionScope);
@@ -918,9 +918,9 @@ namespace jalledex.basicIC10Compiler.Compiler
                 {
                     "TOKEN_COMMENT", (_node) =>
                     {
-                        string demoCommentName = _node.key.Trim('#').Trim();
+                        string commentText = _node.key.Trim('#').Trim();
                         // Source comments are carried into the output as "# text".
-                        IntermediateCodeAdd(_node.sourceLine,"# " + demoCommentName,_node.functionScope);
+                        IntermediateCodeAdd(_node.sourceLine,"# " + commentText,_node.functionScope);
                         return true;
                     }
                 },
@@ -1475,7 +1475,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             // run time.
                             if(foundArgsNode[0].hasValue)
                             {
-                                decimal inverseBool = (foundArgsNode[0].decimalValue == 0) ? (decimal)1 : (decimal)0;
+                                decimal inverseBool = (foundArgsNode[0].decimalValue == 0) ? 1m : 0m;
                                 _node.hasValue = true;
                                 _node.decimalValue = inverseBool;
                             }
@@ -1503,7 +1503,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             // YIELD and WAIT evaluate to the constant 1, so they can be used
                             // inside expressions.
                             _node.hasValue = true;
-                            _node.decimalValue = (decimal)1;
+                            _node.decimalValue = 1m;
                         }
                         else if(operatorForFunction == "wait")      // MIPS FUNCTIONS USAGE
                         {
@@ -1539,13 +1539,13 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 
                                 IntermediateCodeAdd(_node.sourceLine,"SLEEP " + foundArgsNode[0].decimalValue.NormalizeToString(),_node.functionScope);
                                 _node.hasValue = true;
-                                _node.decimalValue = (decimal)1;
+                                _node.decimalValue = 1m;
                             }
                             else if(foundArgsNode[0].allocatedVariable != "")
                             {
                                 IntermediateCodeAdd(_node.sourceLine,"SLEEP " + foundArgsNode[0].allocatedVariable,_node.functionScope);
                                 _node.hasValue = true;
-                                _node.decimalValue = (decimal)1;
+                                _node.decimalValue = 1m;
                             }
                             else
                             {
@@ -1586,7 +1586,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             // compile time, with any nonzero condition counting as true.
                             if(foundArgsNode[0].hasValue && foundArgsNode[1].hasValue && foundArgsNode[2].hasValue)
                             {
-                                decimal returnVal = ((foundArgsNode[0].decimalValue != (decimal)0) ? foundArgsNode[1].decimalValue : foundArgsNode[2].decimalValue);
+                                decimal returnVal = ((foundArgsNode[0].decimalValue != 0m) ? foundArgsNode[1].decimalValue : foundArgsNode[2].decimalValue);
                                 _node.hasValue = true;
                                 _node.decimalValue = returnVal;
                             }
@@ -1599,7 +1599,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 // chosen operand directly, and no SELECT is emitted.
                                 if(foundArgsNode[0].hasValue)
                                 {
-                                    _node.allocatedVariable = ((foundArgsNode[0].decimalValue != (decimal)0) ? ifVarTrue : ifVarFalse);
+                                    _node.allocatedVariable = ((foundArgsNode[0].decimalValue != 0m) ? ifVarTrue : ifVarFalse);
                                 }
                                 else
                                 {
@@ -1653,11 +1653,11 @@ namespace jalledex.basicIC10Compiler.Compiler
                             {
                                 _node.hasValue = true;
                                 _node.decimalValue = (( n_x_is_value.decimalValue <= n_y_is_ref.decimalValue + n_z_is_above_ref.decimalValue ) && ( n_x_is_value.decimalValue >= n_y_is_ref.decimalValue - n_z_is_above_ref.decimalValue )) 
-                                ? (decimal)1 : (decimal)0;
+                                ? 1m : 0m;
                                 // The folded result is also exposed as text in allocatedVariable.
                                 _node.allocatedVariable = _node.decimalValue.NormalizeToString();
                             }
-                            else if(n_y_is_ref.hasValue && n_y_is_ref.decimalValue == (decimal)0)
+                            else if(n_y_is_ref.hasValue && n_y_is_ref.decimalValue == 0m)
                             {
                                 // SAP's threshold is relative to |y|, so a reference of 0 has none:
                                 // the range [-z, z] is checked as |x| <= z.
@@ -1673,10 +1673,10 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 string var_y_is_ref       = GetNewAutoVarDeclared();                    // ClassicRef
                                 string var_z_is_above_ref = GetNewAutoVarDeclared();                    // MaxDiff
 
-                                decimal dec_x_is_value = (decimal)0;
+                                decimal dec_abs_y_is_ref = 0m;
                                 if(n_y_is_ref.hasValue)
                                 {
-                                    dec_x_is_value = (n_y_is_ref.decimalValue < (decimal)0) ? -n_y_is_ref.decimalValue : n_y_is_ref.decimalValue;
+                                    dec_abs_y_is_ref = (n_y_is_ref.decimalValue < 0m) ? -n_y_is_ref.decimalValue : n_y_is_ref.decimalValue;
                                 }
                                 else
                                 {
@@ -1685,16 +1685,16 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                                 // The SAP threshold is z/|y|, so that |y| times the threshold
                                 // equals z. For y=-10 and z=2 the threshold is 0.2.
-                                decimal var_z_is_above_value = (decimal)0;
+                                decimal var_z_is_above_value = 0m;
                                 if(n_y_is_ref.hasValue && n_z_is_above_ref.hasValue)
                                 {
-                                    var_z_is_above_value = n_z_is_above_ref.decimalValue / dec_x_is_value;
+                                    var_z_is_above_value = n_z_is_above_ref.decimalValue / dec_abs_y_is_ref;
                                 }
                                 else
                                 {
                                     string s_n_z_is_above_ref = (n_z_is_above_ref.hasValue) ? n_z_is_above_ref.decimalValue.NormalizeToString() : n_z_is_above_ref.allocatedVariable;
-                                    string s_dec_x_is_value   = (n_y_is_ref.hasValue) ? dec_x_is_value.NormalizeToString() : var_y_is_ref;
-                                    IntermediateCodeAdd(_node.sourceLine,string.Format("DIV {0} {1} {2}",var_z_is_above_ref,s_n_z_is_above_ref,s_dec_x_is_value),_node.functionScope); // maxDiff_threshold / ref
+                                    string s_dec_abs_y_is_ref = (n_y_is_ref.hasValue) ? dec_abs_y_is_ref.NormalizeToString() : var_y_is_ref;
+                                    IntermediateCodeAdd(_node.sourceLine,string.Format("DIV {0} {1} {2}",var_z_is_above_ref,s_n_z_is_above_ref,s_dec_abs_y_is_ref),_node.functionScope); // maxDiff_threshold / ref
                                 }
 
                                 string returnVarName = GetNewAutoVarDeclared();
@@ -1890,8 +1890,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                                     // Logical OR folds to 1 or 0 by treating any nonzero value as
                                     // true.
                                     _node.decimalValue = (
-                                        (_node.childs[0].decimalValue != (decimal)0) || (_node.childs[2].decimalValue != (decimal)0)
-                                        ) ? (decimal)1 : (decimal)0;
+                                        (_node.childs[0].decimalValue != 0m) || (_node.childs[2].decimalValue != 0m)
+                                        ) ? 1m : 0m;
                                     return true;
                                 }
                                 else
@@ -1913,7 +1913,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 if(_node.childs[0].hasValue && _node.childs[2].hasValue)
                                 {
                                     _node.hasValue = true;
-                                    _node.decimalValue = (_node.childs[0].decimalValue < _node.childs[2].decimalValue) ? (decimal)1 : (decimal)0;
+                                    _node.decimalValue = (_node.childs[0].decimalValue < _node.childs[2].decimalValue) ? 1m : 0m;
                                     return true;
                                 }
                                 else
@@ -1935,7 +1935,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 if(_node.childs[0].hasValue && _node.childs[2].hasValue)
                                 {
                                     _node.hasValue = true;
-                                    _node.decimalValue = (_node.childs[0].decimalValue <= _node.childs[2].decimalValue) ? (decimal)1 : (decimal)0;
+                                    _node.decimalValue = (_node.childs[0].decimalValue <= _node.childs[2].decimalValue) ? 1m : 0m;
                                     return true;
                                 }
                                 else
@@ -1957,7 +1957,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 if(_node.childs[0].hasValue && _node.childs[2].hasValue)
                                 {
                                     _node.hasValue = true;
-                                    _node.decimalValue = (_node.childs[0].decimalValue == _node.childs[2].decimalValue) ? (decimal)1 : (decimal)0;
+                                    _node.decimalValue = (_node.childs[0].decimalValue == _node.childs[2].decimalValue) ? 1m : 0m;
                                     return true;
                                 }
                                 else
@@ -1979,7 +1979,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 if(_node.childs[0].hasValue && _node.childs[2].hasValue)
                                 {
                                     _node.hasValue = true;
-                                    _node.decimalValue = (_node.childs[0].decimalValue >= _node.childs[2].decimalValue) ? (decimal)1 : (decimal)0;
+                                    _node.decimalValue = (_node.childs[0].decimalValue >= _node.childs[2].decimalValue) ? 1m : 0m;
                                     return true;
                                 }
                                 else
@@ -2001,7 +2001,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 if(_node.childs[0].hasValue && _node.childs[2].hasValue)
                                 {
                                     _node.hasValue = true;
-                                    _node.decimalValue = (_node.childs[0].decimalValue > _node.childs[2].decimalValue) ? (decimal)1 : (decimal)0;
+                                    _node.decimalValue = (_node.childs[0].decimalValue > _node.childs[2].decimalValue) ? 1m : 0m;
                                     return true;
                                 }
                                 else
@@ -2023,7 +2023,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 if(_node.childs[0].hasValue && _node.childs[2].hasValue)
                                 {
                                     _node.hasValue = true;
-                                    _node.decimalValue = (_node.childs[0].decimalValue != _node.childs[2].decimalValue) ? (decimal)1 : (decimal)0;
+                                    _node.decimalValue = (_node.childs[0].decimalValue != _node.childs[2].decimalValue) ? 1m : 0m;
                                     return true;
                                 }
                                 else
@@ -2171,8 +2171,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                                 {
                                     _node.hasValue = true;
                                     _node.decimalValue = (
-                                        (expressionVal1.decimalValue != (decimal)0) && (expressionVal2.decimalValue != (decimal)0)
-                                        ) ? (decimal)1 : (decimal)0;
+                                        (expressionVal1.decimalValue != 0m) && (expressionVal2.decimalValue != 0m)
+                                        ) ? 1m : 0m;
                                     return true;
                                 }
                                 IntermediateCodeAdd(_node.sourceLine,string.Format("AND {0} {1} {2}",autVarName,exp1,exp2),_node.functionScope);
@@ -2349,19 +2349,19 @@ namespace jalledex.basicIC10Compiler.Compiler
                         if(_node.childs.Count == 1 && _node.childs[0].grammarType == Parser.GRAMMARTYPE.NODE_IDENTIFIER)
                         {
                             string valueIdentifier = "";
-                            bool toVal;
-                            decimal toValV;
+                            bool isNumericValue;
+                            decimal numericValue;
                             // READ may resolve the identifier to a constant, for example a
                             // DEFINE'd color. In that case the node becomes a folded value and not
                             // a variable reference.
-                            foreach(string translatedVal in Addresser.GenerateIdentifierAccess_READ(_node.childs[0].key,out valueIdentifier,out toVal,out toValV))
+                            foreach(string translatedVal in Addresser.GenerateIdentifierAccess_READ(_node.childs[0].key,out valueIdentifier,out isNumericValue,out numericValue))
                             {
                                 IntermediateCodeAdd(_node.sourceLine,translatedVal,_node.functionScope);
                             }
-                            if(toVal)
+                            if(isNumericValue)
                             {
                                 _node.hasValue = true;
-                                _node.decimalValue = toValV;
+                                _node.decimalValue = numericValue;
                             }
                             else
                             {
@@ -2678,16 +2678,16 @@ namespace jalledex.basicIC10Compiler.Compiler
                 }
                 _result.Add(string.Format("DEFINE {0} {1}",constKey,ConstantsIdentifiers[constKey]));
             }
-            int stackIndexCalcu = 0;
+            int stackIndex = 0;
             for(int j2 = 0 ; j2 < ArrayIdentifiers.Keys.Count ; j2++)
             {
-                string constKey2 = ArrayIdentifiers.Keys.ElementAt(j2);
+                string arrayName = ArrayIdentifiers.Keys.ElementAt(j2);
                 // Each array gets size+1 consecutive offsets, and offsets run on across arrays in
                 // dictionary order. With the default function_calls of 5, it takes offsets 0 to 5
                 // and the next array starts at 6.
-                for(int i =0 ; i <= ArrayIdentifiers[constKey2]; i++)
+                for(int i =0 ; i <= ArrayIdentifiers[arrayName]; i++)
                 {
-                    _result.Add(string.Format("DEFINE {0}_offset{1} {2}",constKey2,i,stackIndexCalcu++));
+                    _result.Add(string.Format("DEFINE {0}_offset{1} {2}",arrayName,i,stackIndex++));
                 }
             }
             foreach(string s in _input)
@@ -2706,17 +2706,17 @@ namespace jalledex.basicIC10Compiler.Compiler
             // Always returns exactly 10 entries, trimmed. Pieces past the tenth are dropped and
             // missing ones are "", so indexing [1] never throws on input without a separator.
             string[] output = new string[10];
-            int IndexCounter = 0;
-            foreach(string z in _input.Split(_separator, StringSplitOptions.None))
+            int index = 0;
+            foreach(string element in _input.Split(_separator, StringSplitOptions.None))
             {
-                if(IndexCounter < 10)
+                if(index < 10)
                 {
-                    output[IndexCounter++] = z.Trim();
+                    output[index++] = element.Trim();
                 }
             }
-            while(IndexCounter < 10)
+            while(index < 10)
             {
-                output[IndexCounter++] = "";
+                output[index++] = "";
             }
             return output;
         }
