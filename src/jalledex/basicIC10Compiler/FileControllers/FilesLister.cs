@@ -406,8 +406,8 @@ namespace jalledex.basicIC10Compiler.FileControllers
         /// </summary>
         public static string LDAP_Date_Now() // Generate File DateTime Stamp.
         {
-            TimeSpan dd = DateTime.Now - new DateTime(1601, 1, 1);
-            return dd.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            TimeSpan sinceEpoch = DateTime.Now - new DateTime(1601, 1, 1);
+            return sinceEpoch.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

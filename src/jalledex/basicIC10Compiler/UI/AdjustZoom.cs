@@ -48,14 +48,14 @@ namespace jalledex.basicIC10Compiler.UI
                 // If size changed
                 if (oldSize != Mathf.RoundToInt(textSize))
                 {
-                    foreach (TextEditor ex in editors)
+                    foreach (TextEditor editor in editors)
                     {
                         // Vertical scroll interaction is blocked around the font update and
                         // released afterwards.
-                        ex.blockVerticalScrollingInteraction = true;
-                        ex.fontSize = Mathf.RoundToInt(textSize);
-                        ex.UpdateFont();
-                        ex.blockVerticalScrollingInteraction = false;
+                        editor.blockVerticalScrollingInteraction = true;
+                        editor.fontSize = Mathf.RoundToInt(textSize);
+                        editor.UpdateFont();
+                        editor.blockVerticalScrollingInteraction = false;
                     }
                 }
             }

@@ -8,8 +8,8 @@ using UnityEngine;
 // This script require an object with this hierarchy
 /*
  * MainUI
- *  codeInput (TMP_inputField)
- *  codeOutput (TMP_inputField)
+ *  codeInput (TMP_InputField)
+ *  codeOutput (TMP_InputField)
 */
 
 
@@ -70,12 +70,10 @@ namespace jalledex.basicIC10Compiler.UI
             if (!Parser.ParseNodes(nodes, out ProgramNode programNode))
                 return;
 
-            List<string> instructions = new List<string>();
-            if (!Translator.TranslateNodes(programNode, out instructions))
+            if (!Translator.TranslateNodes(programNode, out List<string> instructions))
                 return;
             instructions = Optimizer.OptimizeCode(instructions);
-            List<string> finalSetOfInstructions = new List<string>();
-            finalSetOfInstructions = Codegen.GenerateFinalCode(instructions);
+            List<string> finalSetOfInstructions = Codegen.GenerateFinalCode(instructions);
 
             StringBuilder finalOutput = new StringBuilder();
             foreach (string oneLine in finalSetOfInstructions)

@@ -26,7 +26,7 @@ namespace jalledex.basicIC10Compiler.UI
 
         IEnumerator Start()
         {
-            currentVisualElement = AppUIDocument.GetComponent<UIDocument>().rootVisualElement;
+            currentVisualElement = AppUIDocument.rootVisualElement;
             InputCode = currentVisualElement.Q<VisualElement>("InputCode").Q<TextField>("CodeDisplay");
             ErrorCode = currentVisualElement.Q<VisualElement>("ErrorCode").Q<TextField>("CodeDisplay");
             OutputCode = currentVisualElement.Q<VisualElement>("OutputCode").Q<TextField>("CodeDisplay");
@@ -96,8 +96,7 @@ namespace jalledex.basicIC10Compiler.UI
                     {
                         yield return null;
                         //* Convertit les nodes du language de programmation en node plus proches du MIPS et compile des infos sur le programme.
-                        List<string> translatedCode = new List<string>();
-                        if (!Translator.TranslateNodes(parsedMain, out translatedCode))
+                        if (!Translator.TranslateNodes(parsedMain, out List<string> translatedCode))
                         {
                             ErrorCode.value = ErrorMessages.getAllErrors();
                             yield break;
@@ -109,8 +108,7 @@ namespace jalledex.basicIC10Compiler.UI
 
                         yield return null;
                         //* Finalise les registres, gère les migration de valeurs 
-                        List<string> finalCode = new List<string>();
-                        finalCode = Codegen.GenerateFinalCode(translatedCode);
+                        List<string> finalCode = Codegen.GenerateFinalCode(translatedCode);
 
                         yield return null;
                         StringBuilder sb = new StringBuilder();

@@ -84,16 +84,16 @@ namespace jalledex.basicIC10Compiler.UI
                 yield return new WaitForSecondsRealtime(0.05f);
 
                 string[] allCodeOutput = inputField.value.Split("\n");
-                int i = allCodeOutput.Length;
+                int lineCount = allCodeOutput.Length;
 
                 // A full pass runs when the line count changes, at least once a second of real
                 // time, or when more than 15 characters were added since the last pass.
-                processAll = (i != totalLines || Time.unscaledTime > nextCompleteUpdate) || inputField.value.Length - lastLength > 15 ? true : false;
+                processAll = (lineCount != totalLines || Time.unscaledTime > nextCompleteUpdate) || inputField.value.Length - lastLength > 15;
 
                 // Assure la bonne taille pour allCodeProcessed.
-                if (i > allCodeProcessed.Length)
+                if (lineCount > allCodeProcessed.Length)
                 {
-                    Array.Resize(ref allCodeProcessed, i);
+                    Array.Resize(ref allCodeProcessed, lineCount);
                 }
 
                 // Si rien de nouveau alors on fait rien.
@@ -112,7 +112,7 @@ namespace jalledex.basicIC10Compiler.UI
 
                 sb.Clear();
 
-                for (int j = 0; j < i; j++)
+                for (int j = 0; j < lineCount; j++)
                 {
                     // Seulement processer la ligne en cours d'écriture,
                     if ((j == processingLine) | processAll)
@@ -213,7 +213,7 @@ namespace jalledex.basicIC10Compiler.UI
                         allCodeProcessed[j] = processedOutput.ToString();
 
                         sb.Append(allCodeProcessed[j]);
-                        if (j < i - 1) sb.Append("\n");
+                        if (j < lineCount - 1) sb.Append("\n");
                     }
                     else
                     {
@@ -222,7 +222,7 @@ namespace jalledex.basicIC10Compiler.UI
                         // set during earlier passes.
                         if (j < allCodeProcessed.Length) sb.Append(allCodeProcessed[j]);
                         else sb.Append(allCodeOutput[j]);
-                        if (j < i - 1) sb.Append("\n");
+                        if (j < lineCount - 1) sb.Append("\n");
                     }
 
                 }
@@ -231,9 +231,9 @@ namespace jalledex.basicIC10Compiler.UI
                 processingLine++;
                 // Advances one line per pass and wraps to 0, which also lets the skip check at the
                 // top take effect.
-                if (processingLine >= i) processingLine = 0;
+                if (processingLine >= lineCount) processingLine = 0;
 
-                totalLines = i;
+                totalLines = lineCount;
                 codeHighlight.text = sb.ToString();
 
             }
