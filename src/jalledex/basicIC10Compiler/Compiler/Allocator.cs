@@ -160,8 +160,6 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                         currentLineVariables[i].Add(word);
 
-                        if (!firstLine.ContainsKey(word))
-                            firstLine[word] = i;
                         // The assignment is unconditional, so firstLine always ends as the lowest
                         // line seen.
                         firstLine[word] = i;
@@ -213,7 +211,6 @@ namespace jalledex.basicIC10Compiler.Compiler
                 int lastL = lastLine[variable];
                 for (int i = lastL - 1; i >= firstL; i--)
                 {
-                    string line = _inputCode[i];
                     if (resetLines.Contains(i))
                     {
                         lastLine[variable] = _inputCode.Count - 1;

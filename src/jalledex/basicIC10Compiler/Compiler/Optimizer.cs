@@ -53,17 +53,17 @@ namespace jalledex.basicIC10Compiler.Compiler
             _inputCode = RemoveComments(_inputCode);
             _inputCode = RemoveNopOperations(_inputCode);
 
-            bool test = true;
+            bool codeShrank = true;
             // Each collapse pass either removes lines or leaves the list unchanged. The loop
             // repeats while a round shrank the list, so it ends once a full round removes nothing.
-            while (test)
+            while (codeShrank)
             {
                 int initialCount = _inputCode.Count;
                 _inputCode = CollapseMovePutGetOperations(_inputCode);
                 _inputCode = CollapseAddSubOperations(_inputCode);
                 _inputCode = CollapseVariables(_inputCode);
                 _inputCode = CollapseConditionalBranch(_inputCode);
-                test = (initialCount > _inputCode.Count);
+                codeShrank = (initialCount > _inputCode.Count);
             }
 
             _inputCode = Allocator.DefineRegisters(_inputCode);
@@ -115,7 +115,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     {
                         if (gotoLine < i)
                         {
-                            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Main loop identified by label '{0}' going to line {1}.", new object[]{ codeSplitted[1], gotoLine });
+                            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Main loop identified by label '{0}' going to line {1}.", codeSplitted[1], gotoLine);
                             return _inputCode;
                         }
                     }
@@ -168,7 +168,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                     {
                         if (gotoLine < i)
                         {
-                            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Adding YIELD after label '{0}' at line {1}.", new object[]{ codeSplitted[1], gotoLine + 1 });
+                            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Adding YIELD after label '{0}' at line {1}.", codeSplitted[1], gotoLine + 1);
 
                             List<string> mainLoop = new List<string>();
                             for (int j = 0; j < _inputCode.Count; j++)
@@ -215,13 +215,13 @@ namespace jalledex.basicIC10Compiler.Compiler
 
             foreach (string f in importedFunctions)
             {
-                if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Importing funtion '{0}'.", new object[]{ f });
+                if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Importing funtion '{0}'.", f);
                 List<string> mipsProgram = Translator.GetFunctionCode(f);
                 // A body of fewer than two lines is treated as missing. This returns at once, so
                 // routines appended earlier in this loop stay in the list.
                 if (mipsProgram.Count < 2)
                 {
-                    ErrorMessages.LogWarningFormat("Optimizer: Function '{0}' is not found or incomplete! Aborting import!", new object[]{ f });
+                    ErrorMessages.LogWarningFormat("Optimizer: Function '{0}' is not found or incomplete! Aborting import!", f);
                     return _inputCode;
                 }
 
@@ -261,7 +261,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 }
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: RemoveNopOperations code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: RemoveNopOperations code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             return optimizedCode;
         }
@@ -328,7 +328,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 optimizedCode.Add(_inputCode[i]);
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseMovePutGetOperations code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseMovePutGetOperations code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             return optimizedCode;
         }
@@ -367,7 +367,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 optimizedCode.Add(_inputCode[i]);
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseVariables code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseVariables code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             return optimizedCode;
         }
@@ -430,7 +430,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 optimizedCode.Add(_inputCode[i]);
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseVariables code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseVariables code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             return optimizedCode;
         }
@@ -443,7 +443,7 @@ namespace jalledex.basicIC10Compiler.Compiler
         static List<string> EncodeHashs(List<string> _inputCode)
         {
             List<string> mipsProgram = new List<string>();
-            int hasher = 0;
+            int hashCounter = 0;
             for (int i = 0; i < _inputCode.Count; i++)
             {
                 // Ignore comments
@@ -472,7 +472,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         System.Text.RegularExpressions.MatchCollection matches = regex.Matches(input);
                         if (matches.Count == 0)
                         {
-                            ErrorMessages.LogErrorFormat("Optimizer: Badly formatted Hash() in pre-compiled command '{0}' !", new object[]{ input });
+                            ErrorMessages.LogErrorFormat("Optimizer: Badly formatted Hash() in pre-compiled command '{0}' !", input);
                             // On a badly formatted hash, hashFound stays false, so the line is
                             // kept without its hash encoded.
                             break;
@@ -490,7 +490,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                             // Replace rewrites every identical occurrence on the line. The counter
                             // still counts only regex matches.
                             input = input.Replace("HASH(" + m.Groups[1].Value + ")", hash);
-                            hasher++;
+                            hashCounter++;
                         }
                         mipsProgram.Add(input);
                         hashFound = true;
@@ -504,7 +504,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 }
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: EncodeHashs found {0} value to encode.", new object[]{ hasher });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: EncodeHashs found {0} value to encode.", hashCounter);
 
             return mipsProgram;
         }
@@ -647,7 +647,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 optimizedCode.Add(_inputCode[i]);
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseConditionalBranch code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseConditionalBranch code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             return optimizedCode;
         }
@@ -663,9 +663,9 @@ namespace jalledex.basicIC10Compiler.Compiler
             List<string> optimizedCode = new List<string>();
 
             HashSet<string> contextKeepingCommands = new HashSet<string>();
-            foreach (string ccmd in Allocator.contextKeepingCommands)
+            foreach (string command in Allocator.contextKeepingCommands)
             {
-                contextKeepingCommands.Add(ccmd.ToLower().Trim());
+                contextKeepingCommands.Add(command.ToLower().Trim());
             }
 
             int currentSPState = 0;
@@ -724,9 +724,8 @@ namespace jalledex.basicIC10Compiler.Compiler
                 {
                     // In "add sp x y", x is read as the offset and y as the base register. A
                     // non-numeric x makes the state uncertain.
-                    if (int.TryParse(codeSplitted[2], out int incrementStackValue))
+                    if (int.TryParse(codeSplitted[2], out int newStackValue))
                     {
-                        int newStackValue = incrementStackValue;
                         if (!uncertainState && newStackValue == currentSPState && currentStringSPState == codeSplitted[3]) continue;
 
                         currentSPState = newStackValue;
@@ -759,7 +758,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 // Other changed
                 else
                 {
-                    if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Command {0} is considered as context-changer at line {1}.", new object[]{ chunck, i });
+                    if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: Command {0} is considered as context-changer at line {1}.", chunck, i);
                     uncertainState = true;
                     currentStringSPState = "";
                 }
@@ -767,7 +766,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 optimizedCode.Add(_inputCode[i]);
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: RemoveUnnecessarySPChanges code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: RemoveUnnecessarySPChanges code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             if (startCount != optimizedCode.Count)
             {
@@ -803,7 +802,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 optimizedCode.Add(_inputCode[i]);
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseConditionalBranch code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseConditionalBranch code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             return optimizedCode;
         }
@@ -938,7 +937,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                 optimizedCode.Add(_inputCode[i]);
             }
 
-            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseIndirectPushToStack code reduction from {0} to {1}.", new object[]{ startCount, optimizedCode.Count });
+            if (LOG_ENABLED) ErrorMessages.LogFormat("Optimizer: CollapseIndirectPushToStack code reduction from {0} to {1}.", startCount, optimizedCode.Count);
 
             return optimizedCode;
         }
