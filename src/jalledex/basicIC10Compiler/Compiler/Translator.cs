@@ -499,8 +499,7 @@ namespace jalledex.basicIC10Compiler.Compiler
                         else if (_node.childs[0].key.ToLower() == "for" && (_node.childs.Count == 8 || _node.childs.Count == 6))
                         {
                             // FOR
-                            ProgramNode element0 = _node.childs[1].childs[0];
-                            string variableName = element0.key.ToLower().Trim();
+                            string variableName = _node.childs[1].childs[0].key.ToLower().Trim();
                             if (variableName == "")
                             {
                                 ErrorMessages.LogWarningFormat("Translator: Function '{0}' must declare a variable (example: FOR i = 10) at line {1} !", _node.tokenErrorRef, _node.sourceLine);
