@@ -160,8 +160,8 @@ namespace jalledex.basicIC10Compiler.Compiler
 
                         currentLineVariables[i].Add(word);
 
-                        // The assignment is unconditional, so firstLine always ends as the lowest
-                        // line seen.
+                        // The scan runs backward, so the last assignment leaves firstLine at the
+                        // lowest line seen.
                         firstLine[word] = i;
                         if (!lastLine.ContainsKey(word))
                         {
